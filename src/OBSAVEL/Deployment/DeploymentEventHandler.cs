@@ -1,0 +1,4 @@
+namespace OBSAVEL.Deployment
+{
+	public delegate void DeploymentEventHandler(object sender, DeploymentEventArgs args);
+}

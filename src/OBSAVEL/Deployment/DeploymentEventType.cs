@@ -1,0 +1,8 @@
+namespace OBSAVEL.Deployment
+{
+	public enum DeploymentEventType
+	{
+		Information,
+		Error
+	}
+}
