@@ -281,10 +281,11 @@ namespace ExecuteTask
 				Console.Error.WriteLine();
 				Console.Error.WriteLine("Stack:\n{0}", exception.StackTrace);
 
-				WriteExceptionToEventLog(exception);
-				
-				Console.Error.WriteLine();
-				Console.Error.WriteLine("This information has also been recorded in the Windows event log.");
+				if (WriteExceptionToEventLog(exception))
+				{
+					Console.Error.WriteLine();
+					Console.Error.WriteLine("This information has also been recorded in the Windows event log.");
+				}
 			}
 
 			// Honors /p only if it was parsed before the failure, since switches are read in
@@ -349,7 +350,7 @@ namespace ExecuteTask
 				Console.Write("   {0}:", taskName.Key);
 				// Aligns descriptions into one column: the longest name plus three spaces of
 				// indent, the colon and two spaces of padding.
-				Console.CursorLeft = longestTaskNameLength + 6;
+				Console.Write(new string(' ', longestTaskNameLength + 2 - taskName.Key.Length));
 				Console.Write("{0}\n", taskName.Value);
 			}
 		}
@@ -414,7 +415,7 @@ namespace ExecuteTask
 						helpText = (string)attribProperty.GetValue(null, null);
 				}
 				
-				taskHelpTextCache.Add(taskType, null);
+				taskHelpTextCache.Add(taskType, helpText);
 			}
 
 			return helpText;
@@ -427,17 +428,31 @@ namespace ExecuteTask
 				Console.WriteLine("{0}:  {1}", args.Type, args.Message);
 		}
 		
-		static void WriteExceptionToEventLog(Exception exception)
+		/// <summary>
+		/// Returns false when the entry could not be written, so that logging never ends the program.
+		/// </summary>
+		static bool WriteExceptionToEventLog(Exception exception)
 		{
 			// Creating an event source needs administrative rights the first time; later calls
 			// find the source already present.
-			if (!EventLog.SourceExists("ExecuteTask"))
-				EventLog.CreateEventSource("ExecuteTask", "Application");
+			try
+			{
+				if (!EventLog.SourceExists("ExecuteTask"))
+					EventLog.CreateEventSource("ExecuteTask", "Application");
 
-			var eventLog = new EventLog("Application", ".", "ExecuteTask");
-			var message = string.Format("Exception:\n{0}\n\nStack:\n{1}", exception.Message, exception.StackTrace);
+				using (var eventLog = new EventLog("Application", ".", "ExecuteTask"))
+				{
+					var message = string.Format("Exception:\n{0}\n\nStack:\n{1}", exception.Message, exception.StackTrace);
 
-			eventLog.WriteEntry(message, EventLogEntryType.Error);
+					eventLog.WriteEntry(message, EventLogEntryType.Error);
+				}
+
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 		}
 	}
 }

@@ -100,6 +100,30 @@ namespace ExecuteTask.Tests
 		}
 
 		[Fact]
+		public void UnwritableEventLogNeitherStopsTheSearchNorIsClaimed()
+		{
+			var junk = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Junk.dll");
+
+			// A file where the log's folder belongs stands in for an event source that cannot be created.
+			File.WriteAllText(eventLogFolder, "");
+			File.WriteAllText(junk, "not an assembly");
+
+			try
+			{
+				var result = Run("", "Greet", "Times=abc");
+
+				Assert.StartsWith("An error occured while setting property Times to value 'abc'.\n", result.Error);
+				Assert.DoesNotContain("recorded in the Windows event log", result.Error);
+				Assert.Equal(255, result.ExitCode);
+			}
+			finally
+			{
+				File.Delete(junk);
+				File.Delete(eventLogFolder);
+			}
+		}
+
+		[Fact]
 		public void FailedExecutionRollsBack()
 		{
 			var result = Run("", "Fail", "Label=x");
