@@ -311,17 +311,17 @@ namespace ExecuteTask
 			{
 				foreach (var type in assembly.GetTypes().Where(t => typeof(DeploymentTask).IsAssignableFrom(t)))
 				{
-					var attribute = (TaskNameAttribute[])type.GetCustomAttributes(typeof(TaskNameAttribute), false);
+					var attribs = (TaskNameAttribute[])type.GetCustomAttributes(typeof(TaskNameAttribute), false);
 					
-					if (attribute.Length == 0)
+					if (attribs.Length == 0)
 						continue;
 					
 					// Throws if two tasks share a short name, because the dictionary does not
 					// allow duplicate keys.
-					taskNames.Add(attribute[0].Name, type.FullName);
+					taskNames.Add(attribs[0].Name, type.FullName);
 					
-					if (attribute[0].Name.Length > longestTaskNameLength)
-					longestTaskNameLength = attribute[0].Name.Length;
+					if (attribs[0].Name.Length > longestTaskNameLength)
+						longestTaskNameLength = attribs[0].Name.Length;
 				}
 			}
 			
@@ -409,10 +409,10 @@ namespace ExecuteTask
 					helpText = attrib.HelpText;
 				else
 				{
-					var attribProperty = taskType.GetProperty("HelpText", BindingFlags.Public | BindingFlags.Static);
+					var helpTextProperty = taskType.GetProperty("HelpText", BindingFlags.Public | BindingFlags.Static);
 				
-					if (attribProperty != null)
-						helpText = (string)attribProperty.GetValue(null, null);
+					if (helpTextProperty != null)
+						helpText = (string)helpTextProperty.GetValue(null, null);
 				}
 				
 				taskHelpTextCache.Add(taskType, helpText);
