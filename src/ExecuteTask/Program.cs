@@ -24,7 +24,7 @@ namespace ExecuteTask
 			// given.
 			AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
 			{
-				var exception = (args.ExceptionObject as Exception);
+				var exception = args.ExceptionObject as Exception;
 				
 				if (exception != null)
 					WriteExceptionToEventLog(exception);
